@@ -13,7 +13,7 @@ internal static class TmpRefresh
     private static readonly HashSet<int> Refreshing = new();
     private static readonly HashSet<int> AutoSized = new();
 
-    private static readonly Regex Cjk = new(@"[\u3040-\u30ff\u3400-\u9fff]");
+    internal static readonly Regex Cjk = new(@"[\u3040-\u30ff\u3400-\u9fff]");
 
     public static bool TryCleanTranslate(ref string value, string source)
     {
