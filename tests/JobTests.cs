@@ -52,9 +52,11 @@ public sealed class JobTests : IDisposable
     private static Texture2D Shown(string textureName)
     {
         var renderer = new SpriteRenderer();
-        renderer.sprite = new Sprite { texture = new Texture2D(64, 64, TextureFormat.DXT5, false) { name = textureName } };
+        renderer.sprite = new Sprite { texture = Tex(textureName) };
         return renderer.sprite.texture;
     }
+
+    private static Texture2D Tex(string name) => new(64, 64, TextureFormat.DXT5, false) { name = name };
 
     private int Logged(string text) => _log.ToString().Split(text).Length - 1;
 
@@ -160,7 +162,6 @@ public sealed class JobTests : IDisposable
     public void ImageReplacement_EachHookOverwritesNamedTexture_UnsafeNameMatchesUnderscore()
     {
         Load();
-        Texture2D Tex(string name) => new(64, 64, TextureFormat.DXT5, false) { name = name };
         var enabled = new Image { m_Sprite = new Sprite { texture = Tex("ui/logo") } };
         enabled.OnEnable();
         var assigned = new Image();
