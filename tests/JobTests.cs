@@ -134,6 +134,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void FallbackContains_OnlyWhenSwitchedOn()
     {
+        File.WriteAllText(Path.Combine(PluginDir, "translations", "10_fixes.json"), """{"設定": "Options", "": "?"}""");
         Load();
         Assert.Equal("設定画面", Label("設定画面").text);
         Load("[General]\nFallbackContains = true");

@@ -20,7 +20,7 @@ internal static class TranslationStore
         string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json") : Array.Empty<string>();
         Array.Sort(files, StringComparer.Ordinal);
         foreach (string file in files) ReadJson(file, Entries);
-        KeysLongestFirst = Entries.Keys.OrderByDescending(k => k.Length).ToArray();
+        KeysLongestFirst = Entries.Keys.Where(k => k.Length > 0).OrderByDescending(k => k.Length).ToArray();
 
         Plugin.Log.LogInfo($"loaded translations: {Count} from {files.Length} files in {dir}");
     }
