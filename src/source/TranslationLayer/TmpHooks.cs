@@ -17,9 +17,8 @@ internal static class TmpRefresh
 
     public static bool TryCleanTranslate(ref string value, string source)
     {
-        string original = value;
         string modified = value;
-        if (TranslationStore.TryTranslateInPlace(ref modified, source) && modified != original
+        if (TranslationStore.TryTranslateInPlace(ref modified, source) && modified != value
             && !Cjk.IsMatch(modified))
         {
             value = modified;
@@ -82,8 +81,7 @@ internal static class TmpTextSetterPatch
 {
     static void Prefix(TMP_Text __instance, ref string value)
     {
-        string before = value;
-        if (TmpRefresh.TryCleanTranslate(ref value, "TMP_Text.text") && value != before && __instance != null)
+        if (TmpRefresh.TryCleanTranslate(ref value, "TMP_Text.text") && __instance != null)
         {
             try { TmpRefresh.EnableAutoSize(__instance, __instance.GetInstanceID()); } catch { }
         }
@@ -107,8 +105,7 @@ internal static class TmpSetTextPatch
 
     static void Prefix(TMP_Text __instance, [HarmonyArgument(0)] ref string sourceText)
     {
-        string before = sourceText;
-        if (TmpRefresh.TryCleanTranslate(ref sourceText, "TMP_Text.SetText") && sourceText != before && __instance != null)
+        if (TmpRefresh.TryCleanTranslate(ref sourceText, "TMP_Text.SetText") && __instance != null)
         {
             try { TmpRefresh.EnableAutoSize(__instance, __instance.GetInstanceID()); } catch { }
         }
