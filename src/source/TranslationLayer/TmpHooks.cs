@@ -92,7 +92,7 @@ internal static class TmpTextSetterPatch
 [HarmonyPatch]
 internal static class TmpSetTextPatch
 {
-    static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    static IEnumerable<MethodBase> TargetMethods()
     {
         foreach (MethodInfo m in typeof(TMP_Text).GetMethods())
         {
