@@ -74,14 +74,14 @@ internal static class ImageReplacementStore
     public static bool TryOverwriteTexture(Texture2D tex, string source)
     {
         if (tex == null || Count == 0) return false;
-        string oldName;
-        try { oldName = tex.name; } catch { return false; }
+        string textureName;
+        try { textureName = tex.name; } catch { return false; }
 
         Entry entry = null;
-        string trimmedName = string.IsNullOrWhiteSpace(oldName) ? "" : oldName.Trim();
+        string trimmedName = string.IsNullOrWhiteSpace(textureName) ? "" : textureName.Trim();
         if (trimmedName.Length == 0 || !Entries.TryGetValue(trimmedName, out entry) && !Entries.TryGetValue(SafeFileName(trimmedName), out entry))
         {
-            LogCandidate(source, oldName);
+            LogCandidate(source, textureName);
             return false;
         }
 
@@ -105,14 +105,14 @@ internal static class ImageReplacementStore
             if (ok)
             {
                 OverwrittenTex.Add(id);
-                Plugin.Log.LogInfo($"replaced texture '{oldName}' with {Path.GetFileName(entry.Path)}");
+                Plugin.Log.LogInfo($"replaced texture '{textureName}' with {Path.GetFileName(entry.Path)}");
                 return true;
             }
             else Plugin.Log.LogWarning($"failed to decode replacement {entry.Path}");
         }
         catch (Exception e)
         {
-            Plugin.Log.LogWarning($"{source} texture overwrite failed for '{oldName}': {e.Message}");
+            Plugin.Log.LogWarning($"{source} texture overwrite failed for '{textureName}': {e.Message}");
         }
         return false;
     }
