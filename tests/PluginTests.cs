@@ -6,9 +6,9 @@ using Yarn.Unity;
 
 namespace TranslationLayer.Tests;
 
-// Each job of the plugin through Plugin.Load, as BepInEx calls it. One class: the plugin's state and Harmony's
+// What the plugin does, through Plugin.Load as BepInEx calls it. One class: the plugin's state and Harmony's
 // patches are process-wide, so these tests never run in parallel.
-public sealed class JobTests : IDisposable
+public sealed class PluginTests : IDisposable
 {
     private const string Png3x2 = "iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAYAAACddGYaAAAAEUlEQVR42mP4z8DwH4YZkDkAm34L9Q9fJiIAAAAASUVORK5CYII=";
     private static readonly string PluginDir = AppContext.BaseDirectory;
@@ -16,7 +16,7 @@ public sealed class JobTests : IDisposable
     private readonly TextWriter _console = Console.Out;
     private Plugin _plugin;
 
-    public JobTests()
+    public PluginTests()
     {
         Directory.CreateDirectory(Path.Combine(PluginDir, "images"));
         File.WriteAllText(Path.Combine(PluginDir, "translations", "00_ui.json"), """{"設定": "Settings", "画面": "Screen", "開始": "Start 開始"}""");
